@@ -41,5 +41,13 @@ namespace Talraria.PolylineSegmentLengthOverrule
                 ("\nPolylineSegmentLengthOverrule chargé.\nUtiliser les commandes SEGLEN_OVERRULE_ON et SEGLEN_OVERRULE_OFF ou le menu contextuel.\n");
             }
         }
+
+        /// <summary>
+        /// Regenerates the document so polylines that already carry the xdata show their labels.
+        /// </summary>
+        private static void UpdateOverrule(Document doc)
+        {
+            doc.Editor.Regen();
+        }
     }
 }
