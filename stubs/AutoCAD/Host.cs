@@ -213,7 +213,7 @@ namespace Autodesk.AutoCAD
                     doc.Editor.PickSet = Pick(argument);
                     break;
                 case "RIGHTCLICK":
-                    foreach ((ContextMenuExtension menu, RXClass rxClass) in Application.ObjectMenus.ToList())
+                    foreach ((ContextMenuExtension menu, RXClass rxClass) in Application.ObjectMenus)
                     {
                         if (doc.Editor.PickSet.Any(s => rxClass.Type.IsInstanceOfType(s.ObjectId.Target)))
                         {
