@@ -44,7 +44,7 @@ namespace Talraria.PolylineSegmentLengthOverrule
                     fmt += "0";
                 }
             }
-            TextStyle ts = new TextStyle() { FileName = GetTexstyleFileName(), TextSize = textHeight };
+            TextStyle ts = new TextStyle() { FileName = GetTextStyleFileName(), TextSize = textHeight };
 
             // An open polyline with n vertices has n-1 segments; a closed one has n, the last
             // joining back to the start.
@@ -103,7 +103,7 @@ namespace Talraria.PolylineSegmentLengthOverrule
         /// <summary>
         /// Reads the font file of the drawing's current text style each time a polyline is drawn.
         /// </summary>
-        private static string GetTexstyleFileName()
+        private static string GetTextStyleFileName()
         {
             Database db = HostApplicationServices.WorkingDatabase;
             using (OpenCloseTransaction tr = new OpenCloseTransaction())
