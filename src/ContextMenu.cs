@@ -53,7 +53,7 @@ namespace Talraria.PolylineSegmentLengthOverrule
                     using (OpenCloseTransaction tr = new OpenCloseTransaction())
                     {
                         cme.MenuItems[0].MenuItems[1].Enabled = psr.Value.Cast<SelectedObject>().
-                            Select(so => (DBObject)tr.GetObject(so.ObjectId, OpenMode.ForRead)).
+                            Select(so => tr.GetObject(so.ObjectId, OpenMode.ForRead)).
                             Any(obj => obj.GetXDataForApplication(PolylineOverrule.RegAppName) != null);
                     }
                 }
