@@ -26,9 +26,9 @@ namespace Talraria.PolylineSegmentLengthOverrule
             Polyline pl = (Polyline)drawable;
             // Expects the layout written by SEGLEN_OVERRULE_ON: index 0 is the application name, 1
             // the text height, 2 the precision.
-            TypedValue[] map = pl.GetXDataForApplication(RegAppName).AsArray();
-            double textHeight = (double)map[1].Value;
-            int precision = (short)map[2].Value;
+            TypedValue[] xdata = pl.GetXDataForApplication(RegAppName).AsArray();
+            double textHeight = (double)xdata[1].Value;
+            int precision = (short)xdata[2].Value;
             string fmt;
             // Builds a numeric format from the precision, e.g. precision 2 gives "0.00" so 12.345
             // shows as "12.35".
